@@ -29,7 +29,7 @@ internal static class ColetaNFSeNacionalLauncher
             WriteLog("Abrindo Coleta NFS-e em janela WebView2. AppDir=" + AppDir);
             StartServerIfNeeded();
             Application.Run(new MainForm());
-            return 0;
+            return Environment.ExitCode;
         }
         catch (Exception ex)
         {
@@ -355,7 +355,7 @@ internal static class ColetaNFSeNacionalLauncher
             {
                 WriteLog("ERRO WebView2: " + ex);
                 MessageBox.Show("Nao consegui abrir a janela do aplicativo.\n\nVerifique se o Microsoft Edge WebView2 Runtime esta instalado.", "Coleta NFS-e Nacional", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // Closing the form ends Application.Run, and Main then returns 0, not 1.
+                Environment.ExitCode = 1;
                 Close();
             }
         }
