@@ -251,10 +251,11 @@ internal static class ColetaNFSeNacionalLauncher
             // netstat.
             process.WaitForExit(8000);
 
-            // Matches only TCP LISTENING rows whose local port is exactly the given one; IPv4 and
-            // bracketed IPv6 addresses both end in ":port". Duplicate PIDs from several rows are
-            // removed.
-            foreach (Match match in Regex.Matches(output, "^\\s*TCP\\s+\\S+:" + port + "\\s+\\S+\\s+LISTENING\\s+(\\d+)", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+            // Matches only TCP listening rows whose local port is exactly the given one; IPv4 and
+            // bracketed IPv6 addresses both end in ":port". A listening row is told by its remote
+            // port 0, as netstat translates the state word into the display language. Duplicate
+            // PIDs from several rows are removed.
+            foreach (Match match in Regex.Matches(output, "^\\s*TCP\\s+\\S+:" + port + "\\s+\\S+:0\\s+.*?(\\d+)\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {
                 int pid;
                 if (int.TryParse(match.Groups[1].Value, out pid) && !pids.Contains(pid))

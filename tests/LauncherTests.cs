@@ -55,12 +55,15 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(oldServer.Id, ProcessListeningOn8765().Id);
     }
 
-    [Fact]
-    public void RestartsAnOutdatedServer()
+    // netstat names the listening state in the display language: LISTENING, or ESCUTANDO in Portuguese.
+    [Theory]
+    [InlineData("en_US.UTF-8")]
+    [InlineData("pt_BR.UTF-8")]
+    public void RestartsAnOutdatedServer(string language)
     {
         oldServer = StartServer("2025.01.01.0000");
 
-        Launch(LauncherDir);
+        Launch(LauncherDir, language);
         Assert.True(WaitFor(() => Log("launcher.log").Contains("Servidor local iniciado. Build=" + Build + ".")));
         Assert.Contains("Encerrando servidor antigo na porta 8765. PID=" + oldServer.Id + Environment.NewLine, Log("launcher.log"));
         Assert.True(oldServer.HasExited);
@@ -101,25 +104,25 @@ public sealed class LauncherTests : IDisposable
         Assert.True(WaitFor(() => Log("server.err.log").Contains("\"GET / ")));
     }
 
-    private void Launch(string appDir)
+    private void Launch(string appDir, string language = null)
     {
-        launcher = Start("mono", "\"" + Path.Combine(appDir, "ColetaNFSeNacionalLauncher.exe") + "\"", null);
+        launcher = Start("mono", "\"" + Path.Combine(appDir, "ColetaNFSeNacionalLauncher.exe") + "\"", "LANG", language);
     }
 
     private Process StartServer(string build)
     {
-        var server = Start("python3", "\"" + Path.Combine(RepoDir, "stubs", "nfse_app_server.py") + "\"", build);
+        var server = Start("python3", "\"" + Path.Combine(RepoDir, "stubs", "nfse_app_server.py") + "\"", "NFSE_APP_BUILD", build);
         Assert.True(WaitFor(() => Health().Contains(build)));
         return server;
     }
 
-    private Process Start(string fileName, string arguments, string build)
+    private Process Start(string fileName, string arguments, string variable, string value)
     {
         var startInfo = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, WorkingDirectory = workDir };
         startInfo.EnvironmentVariables["PATH"] = Path.Combine(RepoDir, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-        if (build != null)
+        if (value != null)
         {
-            startInfo.EnvironmentVariables["NFSE_APP_BUILD"] = build;
+            startInfo.EnvironmentVariables[variable] = value;
         }
         return Process.Start(startInfo);
     }
