@@ -109,22 +109,22 @@ internal static class ColetaNFSeNacionalLauncher
         // Search order: venv pythonw, venv python, bundled Python312 pythonw, then python. pythonw
         // is preferred so no console appears; the last path tried is the one reported in the
         // exception.
-        var pythonw = Path.Combine(AppDir, ".venv", "Scripts", "pythonw.exe");
-        if (!File.Exists(pythonw))
+        var python = Path.Combine(AppDir, ".venv", "Scripts", "pythonw.exe");
+        if (!File.Exists(python))
         {
-            pythonw = Path.Combine(AppDir, ".venv", "Scripts", "python.exe");
+            python = Path.Combine(AppDir, ".venv", "Scripts", "python.exe");
         }
-        if (!File.Exists(pythonw))
+        if (!File.Exists(python))
         {
-            pythonw = Path.Combine(AppDir, "Python312", "pythonw.exe");
+            python = Path.Combine(AppDir, "Python312", "pythonw.exe");
         }
-        if (!File.Exists(pythonw))
+        if (!File.Exists(python))
         {
-            pythonw = Path.Combine(AppDir, "Python312", "python.exe");
+            python = Path.Combine(AppDir, "Python312", "python.exe");
         }
-        if (!File.Exists(pythonw))
+        if (!File.Exists(python))
         {
-            throw new FileNotFoundException("Python local nao encontrado. Reinstale o aplicativo.", pythonw);
+            throw new FileNotFoundException("Python local nao encontrado. Reinstale o aplicativo.", python);
         }
 
         var server = Path.Combine(AppDir, "nfse_app_server.py");
@@ -136,7 +136,7 @@ internal static class ColetaNFSeNacionalLauncher
         WriteLog("Iniciando servidor local: " + server);
         var startInfo = new ProcessStartInfo
         {
-            FileName = pythonw,
+            FileName = python,
             Arguments = Quote(server),
             WorkingDirectory = AppDir,
             UseShellExecute = false,
