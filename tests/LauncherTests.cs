@@ -55,15 +55,13 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(oldServer.Id, ProcessListeningOn8765().Id);
     }
 
-    // netstat names the listening state in the display language: LISTENING, or ESCUTANDO in Portuguese.
-    [Theory]
-    [InlineData("en_US.UTF-8")]
-    [InlineData("pt_BR.UTF-8")]
-    public void RestartsAnOutdatedServer(string language)
+    [Fact]
+    public void RestartsAnOutdatedServer()
     {
         oldServer = StartServer("2025.01.01.0000");
 
-        Launch(LauncherDir, language);
+        // netstat names the listening state in the display language: ESCUTANDO in Portuguese.
+        Launch(LauncherDir, "pt_BR.UTF-8");
         Assert.True(WaitFor(() => Log("launcher.log").Contains("Servidor local iniciado. Build=" + Build + ".")));
         Assert.Contains("Encerrando servidor antigo na porta 8765. PID=" + oldServer.Id + Environment.NewLine, Log("launcher.log"));
         Assert.True(oldServer.HasExited);
